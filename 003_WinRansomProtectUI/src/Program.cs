@@ -1,0 +1,127 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace WinRansomProtect.UI
+{
+    /// <summary>
+    /// UI 程序入口点，负责初始化应用程序、处理未捕获异常并协调托盘模式下的启动流程。
+    /// </summary>
+    internal static class Program
+    {
+        /// <summary>WM_SHOW_ME 消息 ID，用于唤醒已运行的主实例窗口。</summary>
+        public const int WM_SHOW_ME = 0x0464; // WM_USER + 100
+
+        [DllImport("user32.dll")]
+        private static extern IntPtr FindWindow(string lpClassName, string lpWindowName);
+
+        [DllImport("user32.dll", CharSet = CharSet.Auto)]
+        private static extern IntPtr SendMessage(IntPtr hWnd, int Msg, IntPtr wParam, IntPtr lParam);
+
+        [STAThread]
+        static void Main(string[] args)
+        {
+            bool createdNew;
+            // The named mutex is owned from creation and held for the whole run; a second launch
+            // sees createdNew false and only wakes the first instance.
+            using (var mutex = new Mutex(true, "WinRansomProtect_UI_SingleInstance", out createdNew))
+            {
+                // Returning inside the using releases the handle, and this process never owned the
+                // mutex, so the running instance keeps it.
+                if (!createdNew)
+                {
+                    // 已有实例运行：向已有实例发送唤醒消息，然后退出当前进程
+                    ActivateExistingWindow();
+                    return;
+                }
+
+                // 全局异常处理
+                Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+                // Handlers are attached before any form is created so that errors in the Form1
+                // constructor are also reported.
+                AppDomain.CurrentDomain.UnhandledException += (sender, e) =>
+                {
+                    var ex = e.ExceptionObject as Exception;
+                    MessageBox.Show("Fatal error: " + ex?.Message + "\n\n" + ex?.StackTrace,
+                        "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                };
+
+                Application.ThreadException += (sender, e) =>
+                {
+                    MessageBox.Show("UI Exception: " + e.Exception.Message + "\n\n" + e.Exception.StackTrace,
+                        "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                };
+
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+
+                // The autostart flag is matched case-insensitively anywhere in the argument list,
+                // e.g. "--AutoStart" counts.
+                bool isAutoStart = args != null &&
+                    System.Linq.Enumerable.Any(args, a => a.Equals("--autostart", StringComparison.OrdinalIgnoreCase));
+
+                var mainForm = new Form1(isAutoStart);
+
+                // Under autostart the form is handed to the tray context instead of being run
+                // directly, so the app starts in the tray.
+                if (isAutoStart)
+                {
+                    Application.Run(new TrayApplicationContext(mainForm));
+                }
+                else
+                {
+                    Application.Run(mainForm);
+                }
+
+                // Keeps the mutex object reachable until Application.Run returns, so it is not
+                // collected mid-run and the single-instance lock is not lost.
+                GC.KeepAlive(mutex);
+            }
+        }
+
+        /// <summary>
+        /// Best-effort: any lookup or send failure is swallowed, and the new process exits either
+        /// way.
+        /// </summary>
+        private static void ActivateExistingWindow()
+        {
+            try
+            {
+                // 通过窗口标题查找已有主实例窗口并发送唤醒消息
+                string windowTitle = "WinRansomProtect V2.1 - Offline Anti-Ransomware";
+                IntPtr hWnd = FindWindow(null, windowTitle);
+
+                if (hWnd == IntPtr.Zero)
+                {
+                    // 兜底：枚举进程主窗口（排除当前进程）
+                    int currentPid = System.Diagnostics.Process.GetCurrentProcess().Id;
+                    // The fallback skips the current process and any instance without a main
+                    // window handle, such as one showing only a tray icon.
+                    foreach (var proc in System.Diagnostics.Process.GetProcessesByName("WinRansomProtect.UI"))
+                    {
+                        if (proc.Id != currentPid && proc.MainWindowHandle != IntPtr.Zero)
+                        {
+                            hWnd = proc.MainWindowHandle;
+                            break;
+                        }
+                    }
+                }
+
+                if (hWnd == IntPtr.Zero)
+                {
+                    // 未找到窗口：当前实例直接退出
+                    return;
+                }
+
+                // SendMessage waits until the target window has handled WM_SHOW_ME before this
+                // process exits.
+                SendMessage(hWnd, WM_SHOW_ME, IntPtr.Zero, IntPtr.Zero);
+            }
+            catch
+            {
+                // 发送失败：当前实例直接退出即可
+            }
+        }
+    }
+}
