@@ -1,0 +1,7 @@
+namespace WinRansomProtect.Core
+{
+    public static class RegistryProtector
+    {
+        public static AppConfig Config { get; set; }
+    }
+}
