@@ -521,7 +521,10 @@ namespace WinRansomProtect.Core
 
         public static bool IsRuleEnabled(string ruleId)
         {
-            return true;
+            // "g.i" is item i of group g, in the order InitializeProtectItems lists them.
+            var parts = ruleId.Split('.');
+            var group = ProtectItems?.Values.ElementAtOrDefault(int.Parse(parts[0]) - 1);
+            return group != null && group.Values.ElementAtOrDefault(int.Parse(parts[1]) - 1);
         }
 
         static void RunCmd(string cmd, int timeoutSeconds = 60)
