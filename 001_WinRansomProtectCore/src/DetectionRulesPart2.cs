@@ -1412,7 +1412,7 @@ namespace WinRansomProtect.Core
 
         public static bool IsDllInjectionProtectEnabled()
         {
-            return IsRuleEnabled("3.5");
+            return IsRuleEnabled("3.7");
         }
 
         public static string ExtractDllPathAlternative(string cmdLine)
@@ -1608,7 +1608,7 @@ namespace WinRansomProtect.Core
 
         public static bool DetectPowerShellMaliciousParameter(string cmdLine, int pid = 0)
         {
-            if (!IsRuleEnabled("3.6")) return false;
+            if (!IsRuleEnabled("3.5")) return false;
             try
             {
                 if (string.IsNullOrEmpty(cmdLine)) return false;
@@ -1770,7 +1770,7 @@ namespace WinRansomProtect.Core
 
         public static bool DetectRemoteInjection(string cmdLine, int pid = 0)
         {
-            if (!IsRuleEnabled("3.7")) return false;
+            if (!IsRuleEnabled("3.8")) return false;
             try
             {
                 if (string.IsNullOrEmpty(cmdLine)) return false;
@@ -1981,7 +1981,7 @@ namespace WinRansomProtect.Core
 
         public static bool DetectMaliciousScheduledTasks(string cmd, string processName = "")
         {
-            if (!IsRuleEnabled("3.8")) return false;
+            if (!IsRuleEnabled("3.6")) return false;
             try
             {
                 string lower = cmd.ToLower();
