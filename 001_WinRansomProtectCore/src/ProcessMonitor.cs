@@ -16,7 +16,6 @@ namespace WinRansomProtect.Core
     public class ProcessMonitor
     {
         private const int PollIntervalMs = 1000;
-        private AppConfig _config;
         private Thread _thread;
         private ManualResetEvent _stopEvent;
         private HashSet<int> _knownPids = new HashSet<int>();
@@ -24,7 +23,6 @@ namespace WinRansomProtect.Core
         public void Start(AppConfig config)
         {
             if (_thread != null) return;
-            _config = config;
             _stopEvent = new ManualResetEvent(false);
             try
             {
