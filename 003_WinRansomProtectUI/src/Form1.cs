@@ -15,7 +15,6 @@ namespace WinRansomProtect.UI
         private static readonly string[] PlanNames = { "Standard Protection", "Enhanced Protection", "Custom Protection" };
 
         private readonly IpcClient _client = new IpcClient();
-        private readonly bool _isAutoStart;
         private readonly Timer _refreshTimer = new Timer { Interval = 2000 };
         private bool _loadingItems;
 
@@ -33,7 +32,6 @@ namespace WinRansomProtect.UI
 
         public Form1(bool isAutoStart)
         {
-            _isAutoStart = isAutoStart;
             this.Text = "WinRansomProtect V2.1 - Offline Anti-Ransomware";
             this.Size = new Size(900, 640);
             this.StartPosition = FormStartPosition.CenterScreen;
@@ -130,7 +128,12 @@ namespace WinRansomProtect.UI
             treeProtectItems = new TreeView { Name = "treeProtectItems", Dock = DockStyle.Fill, CheckBoxes = true };
             treeProtectItems.AfterCheck += (s, e) =>
             {
-                if (_loadingItems || e.Node.Parent == null) return;
+                if (_loadingItems) return;
+                if (e.Node.Parent == null)
+                {
+                    foreach (TreeNode itemNode in e.Node.Nodes) itemNode.Checked = e.Node.Checked;
+                    return;
+                }
                 ShowResult(_client.SetProtectItem(e.Node.Parent.Text, e.Node.Text, e.Node.Checked), "Set protect item");
             };
             page.Controls.Add(treeProtectItems);

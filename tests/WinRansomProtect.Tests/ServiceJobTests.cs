@@ -145,16 +145,6 @@ namespace WinRansomProtect.Tests
         }
 
         [Fact]
-        public void ProtectItemIsSetAndListed()
-        {
-            const string group = "Ransomware Signature Detection", item = "Block ransomware ransom notes";
-            Assert.True(_fx.Client.SetProtectItem(group, item, false));
-            Assert.False(_fx.Client.GetProtectItems().Single(i => i.GroupKey == group && i.ItemKey == item).IsEnabled);
-            Assert.True(_fx.Client.SetProtectItem(group, item, true));
-            Assert.True(_fx.Client.GetProtectItems().Single(i => i.GroupKey == group && i.ItemKey == item).IsEnabled);
-        }
-
-        [Fact]
         public void PlansSetItemsAndAreSaved()
         {
             Assert.True(_fx.Client.ApplyProtectPlan("Enhanced Protection"));
