@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Management;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
@@ -43,7 +44,8 @@ namespace WinRansomProtect.Core
                     "cryptominer", "xmrig", "infostealer", "keylogger"
                 };
 
-                if (highRiskKeywords.Any(k => fileName.Contains(k)))
+                // Whole words only: "stop" is no keyword in "stopwatch", nor "hive" in "archiver"
+                if (Regex.IsMatch(fileName, "(?<![a-z])(" + string.Join("|", highRiskKeywords) + ")(?![a-z])"))
                 {
                     Quarantine.QuarantineFileAsync(path, Config?.QuarantinePath ?? "");
                     Logger.Log($"Blocked high-confidence malicious EXE | File: {Path.GetFileName(path)}", LogLevel.Critical);
@@ -98,9 +100,13 @@ namespace WinRansomProtect.Core
         {
             try
             {
+                // The file's hash must match its signature; CreateFromSignedFile only reads the certificate.
+                if (!VerifyAuthenticode(path)) return false;
+
                 X509Certificate cert = X509Certificate.CreateFromSignedFile(path);
                 if (cert == null) return false;
 
+                string publisher;
                 using (var signerCert = new X509Certificate2(cert))
                 using (var chain = new X509Chain())
                 {
@@ -108,11 +114,11 @@ namespace WinRansomProtect.Core
                     chain.ChainPolicy.VerificationFlags = X509VerificationFlags.IgnoreNotTimeValid;
                     chain.ChainPolicy.ApplicationPolicy.Add(new Oid("1.3.6.1.5.5.7.3.3"));
                     if (!chain.Build(signerCert)) return false;
+                    publisher = signerCert.GetNameInfo(X509NameType.SimpleName, false).ToLower();
                 }
                 
                 try
                 {
-                    string issuer = cert.Issuer.ToLower();
                     string[] trustedPublishers = new[] {
                         "microsoft", "google", "mozilla", "adobe", "apple", "oracle",
                         "vmware", "intel", "amd", "nvidia", "github", "jetbrains",
@@ -122,9 +128,10 @@ namespace WinRansomProtect.Core
                         "lenovo", "dell", "hp", "asus", "acer", "msi", "gigabyte",
                         "slack", "zoom", "cisco", "ibm"
                     };
-                    foreach (var publisher in trustedPublishers)
+                    // The signer's own name, word for word: the CA's name says nothing of the publisher.
+                    foreach (var trusted in trustedPublishers)
                     {
-                        if (issuer.Contains(publisher))
+                        if (Regex.IsMatch(publisher, @"\b" + Regex.Escape(trusted) + @"\b"))
                         {
                             return true;
                         }
@@ -148,11 +155,58 @@ namespace WinRansomProtect.Core
             }
         }
 
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WINTRUST_FILE_INFO
+        {
+            public int cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WINTRUST_DATA
+        {
+            public int cbStruct;
+            public IntPtr pPolicyCallbackData, pSIPClientData;
+            public int dwUIChoice, fdwRevocationChecks, dwUnionChoice;
+            public IntPtr pFile;
+            public int dwStateAction;
+            public IntPtr hWVTStateData, pwszURLReference;
+            public int dwProvFlags, dwUIContext;
+            public IntPtr pSignatureSettings;
+        }
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WINTRUST_DATA pWVTData);
+
+        /// <summary>
+        /// WinVerifyTrust with WINTRUST_ACTION_GENERIC_VERIFY_V2: the signature covers the file as it
+        /// is now and chains to a trusted root. Revocation is not checked (offline).
+        /// </summary>
+        private static bool VerifyAuthenticode(string path)
+        {
+            var fileInfo = new WINTRUST_FILE_INFO { cbStruct = Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)), pcwszFilePath = path };
+            IntPtr pFile = Marshal.AllocHGlobal(fileInfo.cbStruct);
+            try
+            {
+                Marshal.StructureToPtr(fileInfo, pFile, false);
+                // WTD_UI_NONE, WTD_REVOKE_NONE, WTD_CHOICE_FILE
+                var data = new WINTRUST_DATA { cbStruct = Marshal.SizeOf(typeof(WINTRUST_DATA)), dwUIChoice = 2, fdwRevocationChecks = 0, dwUnionChoice = 1, pFile = pFile };
+                return WinVerifyTrust(IntPtr.Zero, new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"), ref data) == 0;
+            }
+            finally
+            {
+                Marshal.DestroyStructure(pFile, typeof(WINTRUST_FILE_INFO));
+                Marshal.FreeHGlobal(pFile);
+            }
+        }
+
         public static bool IsSuspiciousPE(string path)
         {
             try
             {
-                using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read))
+                using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     byte[] header = new byte[4096];
                     int read = fs.Read(header, 0, header.Length);
@@ -210,7 +264,8 @@ namespace WinRansomProtect.Core
 
                 int digitCount = fileName.Count(char.IsDigit);
                 int letterCount = fileName.Count(char.IsLetter);
-                bool hasHex = Regex.IsMatch(fileName, @"[a-fA-F0-9]{8,}");
+                // A hex run holds a letter a-f: eight digits alone are a date stamp such as 20240115
+                bool hasHex = Regex.IsMatch(fileName, @"(?=[0-9]*[a-fA-F])[a-fA-F0-9]{8,}");
                 bool hasRandomPattern = Regex.IsMatch(fileName, @"[a-zA-Z0-9]{8,}$") && digitCount > 3 && letterCount > 3;
                 bool noNormalSeparator = !fileName.Contains("-") && !fileName.Contains("_") && !fileName.Contains(".") && !fileName.Contains(" ");
 
@@ -841,13 +896,12 @@ namespace WinRansomProtect.Core
                         var monitorData = _processIOMonitor[pid];
                         int count = monitorData.count;
                         DateTime firstTime = monitorData.firstTime;
-                        long lastWriteBytes = monitorData.lastWriteBytes;
                         
                         long highFrequencyThreshold = 10 * 1024 * 1024; // 10MB/sec
                         int detectionCount = 5;
                         int detectionTime = 10;
                         
-                        if (currentWriteBytes - lastWriteBytes > highFrequencyThreshold)
+                        if (currentWriteBytes > highFrequencyThreshold)
                         {
                             int newCount = count + 1;
                             _processIOMonitor[pid] = (newCount, firstTime, currentWriteBytes);
@@ -1025,6 +1079,9 @@ namespace WinRansomProtect.Core
                         _fileLockBehavior[processName] = (0, DateTime.Now);
 
                     var lockInfo = _fileLockBehavior[processName];
+                    // A window that ran out without reaching the threshold starts again.
+                    if ((DateTime.Now - lockInfo.firstTime) >= TimeSpan.FromSeconds(10))
+                        lockInfo = (0, DateTime.Now);
                     int count = lockInfo.count + 1;
                     _fileLockBehavior[processName] = (count, lockInfo.firstTime);
 
@@ -1059,7 +1116,8 @@ namespace WinRansomProtect.Core
                 }
                 catch (IOException ioEx)
                 {
-                    if (ioEx.Message.Contains("being used by another process"))
+                    // ERROR_SHARING_VIOLATION or ERROR_LOCK_VIOLATION, whatever the message's language
+                    if ((ioEx.HResult & 0xFFFF) == 32 || (ioEx.HResult & 0xFFFF) == 33)
                     {
                         return "locked_process";
                     }
@@ -1068,19 +1126,12 @@ namespace WinRansomProtect.Core
                 
                 try
                 {
-                    string fileName = Path.GetFileName(path).ToLower();
-                    string[] processCandidates = new[] { 
-                        "explorer", "chrome", "firefox", "msedge", 
-                        "winword", "excel", "powerpnt", "outlook", "wps",
-                        "notepad", "7z", "winrar", "bandizip", "haozip"
-                    };
-                    
-                    foreach (string pName in processCandidates)
+                    // The process that holds the file open, as the Restart Manager reports it
+                    foreach (int pid in ProcessUtils.GetFileOwnerProcessIds(path))
                     {
-                        var processes = Process.GetProcessesByName(pName);
-                        if (processes.Length > 0 && fileName.Contains(pName))
+                        using (var owner = Process.GetProcessById(pid))
                         {
-                            return pName;
+                            return owner.ProcessName.ToLower();
                         }
                     }
                 }
@@ -1257,6 +1308,14 @@ namespace WinRansomProtect.Core
                     reason = "Remote node execution (/node:)";
                 }
 
+                // Skip common WMIC status queries that are not dangerous; the checks below still
+                // judge process creation and shadow copy deletion in the same command
+                if (lower.Contains("get commandline") || 
+                    lower.Contains("/format:list"))
+                {
+                    isMalicious = false;
+                }
+
                 // Check for dangerous WMIC process creation
                 if (lower.Contains("process call create"))
                 {
@@ -1287,13 +1346,6 @@ namespace WinRansomProtect.Core
                         isMalicious = true;
                         reason = "Delete shadow copy";
                     }
-                }
-
-                // Skip common WMIC status queries that are not dangerous
-                if (lower.Contains("get commandline") || 
-                    lower.Contains("/format:list"))
-                {
-                    return false;
                 }
 
                 if (isMalicious)
@@ -1365,15 +1417,17 @@ namespace WinRansomProtect.Core
 
                 try
                 {
-                    var proc = Process.GetProcessById(pid);
-                    if (proc != null && !proc.HasExited)
+                    using (var proc = Process.GetProcessById(pid))
                     {
-                        string procPath = proc.MainModule?.FileName?.ToLower() ?? "";
-                        string systemDir = Environment.SystemDirectory.ToLower();
-
-                        if (!string.IsNullOrEmpty(procPath) && procPath.StartsWith(systemDir))
+                        if (proc != null && !proc.HasExited)
                         {
-                            isSystemTool = true;
+                            string procPath = proc.MainModule?.FileName?.ToLower() ?? "";
+                            string systemDir = Environment.SystemDirectory.ToLower();
+
+                            if (!string.IsNullOrEmpty(procPath) && procPath.StartsWith(systemDir))
+                            {
+                                isSystemTool = true;
+                            }
                         }
                     }
                 }
@@ -1391,10 +1445,12 @@ namespace WinRansomProtect.Core
 
                 try
                 {
-                    var proc = Process.GetProcessById(pid);
-                    if (proc != null && !proc.HasExited)
+                    using (var proc = Process.GetProcessById(pid))
                     {
-                        ProcessUtils.SafeKillProcess(proc, allowCriticalSystemProcesses: true);
+                        if (proc != null && !proc.HasExited)
+                        {
+                            ProcessUtils.SafeKillProcess(proc, allowCriticalSystemProcesses: true);
+                        }
                     }
                 }
                 catch { }
@@ -1884,7 +1940,7 @@ namespace WinRansomProtect.Core
                 if (dllInfo.Length > 0)
                 {
                     string dllName = Path.GetFileNameWithoutExtension(dllInfo);
-                    if (dllName.Length > 16 && Regex.IsMatch(dllName, @"[a-fA-F0-9]{8,}"))
+                    if (dllName.Length > 16 && Regex.IsMatch(dllName, @"(?=[0-9]*[a-fA-F])[a-fA-F0-9]{8,}"))
                     {
                         score += 20;
                     }
@@ -2027,7 +2083,11 @@ namespace WinRansomProtect.Core
                         "\\winrar", "\\winzip", "\\bandizip"
                     };
                     
-                    bool isTrustedTask = trustedTaskPatterns.Any(pattern => taskLower.Contains(pattern));
+                    // The creator picks the task's name, so a vendor's task folder is trusted only
+                    // when the task runs a program that the vendor signed.
+                    string program = Regex.Match(cmd, @"/tr\s+\W*([a-z]:\\[^""]+?\.exe)", RegexOptions.IgnoreCase).Groups[1].Value;
+                    bool isTrustedTask = trustedTaskPatterns.Any(pattern => taskLower.StartsWith(pattern))
+                        && program != "" && HasValidDigitalSignature(program);
                     
                     if (isTrustedTask)
                     {

@@ -85,7 +85,10 @@ namespace WinRansomProtect.Core
             if (!IsRuleEnabled("1.2")) return false;
             try
             {
-                if (!File.Exists(path)) return false;
+                if (!File.Exists(path) || WhitelistManager.IsPathTrusted(path, Config)) return false;
+                // Documents and libraries name encryption and decryption in ordinary use
+                string[] documentAndLibraryExts = new[] { ".doc", ".docx", ".pdf", ".xls", ".xlsx", ".ppt", ".pptx", ".odt", ".dll" };
+                if (documentAndLibraryExts.Contains(Path.GetExtension(path).ToLower())) return false;
 
                 string content = "";
                 using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
@@ -151,6 +154,13 @@ namespace WinRansomProtect.Core
                 if (fileInfo.Length < 50)
                     return false;
 
+                // Specific ransom note patterns
+                string[] specificRansomPatterns = new[] {
+                    "your files have been encrypted", "decrypt your files", "send bitcoin",
+                    "pay the ransom", "files are encrypted", "decryption key", "private key",
+                    "wallet address"
+                };
+
                 // Text-based ransom notes - deep content analysis
                 if (textFileTypes.Contains(ext))
                 {
@@ -176,13 +186,6 @@ namespace WinRansomProtect.Core
                     // Require at least 2 indicator groups to reduce false positives
                     bool isRansomNote = (hasPaymentIndicator ? 1 : 0) + (hasDecryptionIndicator ? 1 : 0) + (hasFileIndicator ? 1 : 0) >= 2;
 
-                    // Additional specific ransom note patterns
-                    string[] specificRansomPatterns = new[] {
-                        "your files have been encrypted", "decrypt your files", "send bitcoin",
-                        "pay the ransom", "files are encrypted", "decryption key", "private key",
-                        "wallet address"
-                    };
-
                     foreach (var pattern in specificRansomPatterns)
                     {
                         if (content.Contains(pattern))
@@ -200,9 +203,10 @@ namespace WinRansomProtect.Core
                         return true;
                     }
                 }
-                else if (docFileTypes.Contains(ext))
+                else if (docFileTypes.Contains(ext)
+                         && specificRansomPatterns.Any(Encoding.UTF8.GetString(File.ReadAllBytes(path)).ToLower().Contains))
                 {
-                    // Document-based ransom notes - simplified detection
+                    // Document-based ransom notes: only those whose bytes carry a specific ransom phrase
                     Quarantine.QuarantineFileAsync(path, Config?.QuarantinePath ?? "");
                     Logger.Log($"Suspicious ransom note quarantined | File: {fileName} | Format: {ext}", LogLevel.Warning);
                     StatsManager.IncrementBlock();
@@ -224,11 +228,16 @@ namespace WinRansomProtect.Core
                 string fileName = Path.GetFileName(path).ToLower();
                 string systemPath = Environment.SystemDirectory.ToLower();
                 string fullPath = Path.GetFullPath(path).ToLower();
+                // The genuine copies also stand in SysWOW64, and explorer.exe in the Windows folder itself.
+                string wow64Path = Environment.GetFolderPath(Environment.SpecialFolder.SystemX86).ToLower();
+                string windowsPath = Environment.GetFolderPath(Environment.SpecialFolder.Windows).ToLower();
+                bool inSystemFolder = fullPath.StartsWith(systemPath) || fullPath.StartsWith(wow64Path)
+                    || (fileName == "explorer.exe" && Path.GetDirectoryName(fullPath) == windowsPath);
 
                 string[] criticalSystemProcesses = new[] {
                     "svchost.exe", "explorer.exe", "winlogon.exe", "services.exe", "lsass.exe"
                 };
-                if (criticalSystemProcesses.Any(fileName.Equals) && !fullPath.StartsWith(systemPath))
+                if (criticalSystemProcesses.Any(fileName.Equals) && !inSystemFolder)
                 {
                     Quarantine.QuarantineFileAsync(path, Config?.QuarantinePath ?? "");
                     Logger.Log($"Blocked malware disguised as system program | File: {path}", LogLevel.Critical);
@@ -263,7 +272,7 @@ namespace WinRansomProtect.Core
                 if (fi.Length < 1024 || fi.Length > 100 * 1024 * 1024)
                     return false;
 
-                using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
+                using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     byte[] header = new byte[8192];
                     int read = fs.Read(header, 0, header.Length);
@@ -321,7 +330,9 @@ namespace WinRansomProtect.Core
                         "hack", "crack", "patch", "keygen", "activator", "loader", "injector",
                         "bitcoin", "btc", "monero", "xmr", "ethereum", "eth", "wallet", "cryptocurrency"
                     };
-                    bool hasMalwareIndicators = malwareIndicators.Any(k => fileName.Contains(k) || text.Contains(k));
+                    // Whole words only: "eth" is no indicator in "method", nor "stop" in "desktop"
+                    var indicatorWord = new Regex("(?<![a-z])(" + string.Join("|", malwareIndicators) + ")(?![a-z])");
+                    bool hasMalwareIndicators = indicatorWord.IsMatch(fileName) || indicatorWord.IsMatch(text);
                     
                     // Check whether the archive is located in the Desktop or Downloads directory
                     string desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop).ToLower();
@@ -585,7 +596,7 @@ namespace WinRansomProtect.Core
                     return false;
 
                 // Magic byte check - skip real files that score high on entropy
-                using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
+                using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     byte[] magic = new byte[8];
                     int magicRead = fs.Read(magic, 0, 8);
@@ -601,7 +612,7 @@ namespace WinRansomProtect.Core
                             (magic[0] == 0x37 && magic[1] == 0x7A && magic[2] == 0xBC && magic[3] == 0xAF) || // 7z
                             (magic[0] == 0x49 && magic[1] == 0x44 && magic[2] == 0x33) || // MP3 (ID3)
                             (magic[0] == 0x00 && magic[1] == 0x00 && magic[2] == 0x01 && magic[3] == 0xBA) || // MPEG
-                            (magic[0] == 0x66 && magic[1] == 0x74 && magic[2] == 0x79 && magic[3] == 0x70)) // MP4
+                            (magic[4] == 0x66 && magic[5] == 0x74 && magic[6] == 0x79 && magic[7] == 0x70)) // MP4 ("ftyp" after the box size)
                             return false;
 
                         // Skip all-zero or all-0xFF files
@@ -692,7 +703,9 @@ namespace WinRansomProtect.Core
             try
             {
                 string lower = cmd.ToLower();
-                if (lower.Contains("format") || lower.Contains("diskpart") || lower.Contains("fsutil") || lower.Contains("chkdsk"))
+                // "format" as the command itself (format, format.com), not inside an option such as -output-format
+                bool isFormatCommand = Regex.IsMatch(lower, @"(^|[\s\\""])format(\.com)?(\s|""|$)");
+                if (isFormatCommand || lower.Contains("diskpart") || lower.Contains("fsutil") || lower.Contains("chkdsk"))
                 {
                     ProcessUtils.KillProcessByCmd(cmd);
                     Logger.Log($"Blocked disk formatting/unmounting | Command: {cmd}", LogLevel.Critical);
@@ -744,9 +757,11 @@ namespace WinRansomProtect.Core
             if (!IsRuleEnabled("4.9")) return;
             try
             {
-                string drive = Path.GetPathRoot(Environment.SystemDirectory).TrimEnd('\\');
+                // "C:\\" in quotes, so that icacls reads the root "C:\" and not "C:", the current folder
+                string drive = Path.GetPathRoot(Environment.SystemDirectory).TrimEnd('\\') + "\\\\";
                 RunCmd($"icacls \"{drive}\" /deny Everyone:(W)", 60);
-                RunCmd($"icacls \"{drive}\" /remove Everyone", 60);
+                // Only the granted entries go; /remove alone would take the deny above with them
+                RunCmd($"icacls \"{drive}\" /remove:g Everyone", 60);
 
                 Registry.SetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Policies\Explorer", "NoFormatTask", 1, RegistryValueKind.DWord);
                 Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\Explorer", "NoFormatTask", 1, RegistryValueKind.DWord);

@@ -215,10 +215,7 @@ public class FileMonitor {
             if (fullPath.StartsWith(quarantineRoot, StringComparison.OrdinalIgnoreCase)) return;
             var fullPathLower = e.FullPath.ToLower();
 
-            // Skip temp directories
-            if (fullPathLower.Contains(@"\temp\") || fullPathLower.Contains(@"\appdata\local\temp")) return;
-
-            // In AppData only executable and script files are checked
+            // In temp and AppData folders only executable and script files are checked
             if (fullPathLower.Contains(@"\temp\") || fullPathLower.Contains(@"\appdata\local\temp") ||
                 fullPathLower.Contains(@"\appdata\roaming") || fullPathLower.Contains(@"\appdata\local")) {
                 var appSafeExt = Path.GetExtension(e.FullPath).ToLower();

@@ -170,7 +170,7 @@ namespace WinRansomProtect.Core
         private static extern int RmGetList(uint dwSessionHandle, out uint pnProcInfoNeeded, ref uint pnProcInfo,
             [In, Out] RM_PROCESS_INFO[] rgAffectedApps, ref uint lpdwRebootReasons);
 
-        private static List<int> GetFileOwnerProcessIds(string filePath)
+        internal static List<int> GetFileOwnerProcessIds(string filePath)
         {
             const int ERROR_MORE_DATA = 234;
             var pids = new List<int>();

@@ -16,6 +16,8 @@ namespace WinRansomProtect.Service
         private AppConfig _config;
         private LicenseConfig _license;
         private Timer _networkDriveTimer;
+        // Held while monitors are created or torn down: init and StartProtection over IPC may run at once.
+        private readonly object _protectionLock = new object();
         private IContainer components;
 
         public ProtectService()
@@ -101,20 +103,24 @@ namespace WinRansomProtect.Service
                 try { DetectionRules.ProtectDriveLetterPartitionPermissions(); } catch { }
                 try { DetectionRules.ProtectSystemTimeTampering(); } catch { }
 
-                if (_config.AutoStartProtect)
+                lock (_protectionLock)
                 {
-                    _fileMonitor = new FileMonitor();
-                    _fileMonitor.Start(_config);
+                    // Protection that StartProtection over IPC started meanwhile is left as it is.
+                    if (_fileMonitor == null && _config.AutoStartProtect)
+                    {
+                        _fileMonitor = new FileMonitor();
+                        _fileMonitor.Start(_config);
 
-                    _processMonitor = new ProcessMonitor();
-                    _processMonitor.Start(_config);
+                        _processMonitor = new ProcessMonitor();
+                        _processMonitor.Start(_config);
 
-                    // Checks for new network drives every 30 seconds, first after 30 seconds.
-                    _networkDriveTimer = new Timer(NetworkDriveCheckCallback, null, 30000, 30000);
-                }
-                else
-                {
-                    Logger.Log("Auto-start protection is OFF, waiting for user to start", LogLevel.Info);
+                        // Checks for new network drives every 30 seconds, first after 30 seconds.
+                        _networkDriveTimer = new Timer(NetworkDriveCheckCallback, null, 30000, 30000);
+                    }
+                    else if (_fileMonitor == null)
+                    {
+                        Logger.Log("Auto-start protection is OFF, waiting for user to start", LogLevel.Info);
+                    }
                 }
 
                 Logger.Log("Service fully initialized", LogLevel.Info);
@@ -180,49 +186,52 @@ namespace WinRansomProtect.Service
         /// </summary>
         public void StartProtection()
         {
-            try
+            lock (_protectionLock)
             {
-                Logger.Log("[StartProtection] BEGIN", LogLevel.Info);
-
-                _fileMonitor?.Stop();
-                _processMonitor?.Stop();
-                _networkDriveTimer?.Dispose();
-
-                // Reloads from disk, discarding any in-memory changes not yet saved.
-                _config = ConfigManager.Load();
-
-                DetectionRules.Config = _config;
-                RegistryProtector.Config = _config;
-
-                // Reinitialize with config values
-                DetectionRules.InitializeProtectItems();
-
-                // If no plan set, default to Standard
-                if (string.IsNullOrEmpty(_config.CurrentProtectPlan))
+                try
                 {
-                    _config.CurrentProtectPlan = "Standard Protection";
+                    Logger.Log("[StartProtection] BEGIN", LogLevel.Info);
+
+                    _fileMonitor?.Stop();
+                    _processMonitor?.Stop();
+                    _networkDriveTimer?.Dispose();
+
+                    // Reloads from disk, discarding any in-memory changes not yet saved.
+                    _config = ConfigManager.Load();
+
+                    DetectionRules.Config = _config;
+                    RegistryProtector.Config = _config;
+
+                    // Reinitialize with config values
+                    DetectionRules.InitializeProtectItems();
+
+                    // If no plan set, default to Standard
+                    if (string.IsNullOrEmpty(_config.CurrentProtectPlan))
+                    {
+                        _config.CurrentProtectPlan = "Standard Protection";
+                    }
+
+                    // Apply plan to isEnabled
+                    DetectionRules.ApplyPlan(_config.CurrentProtectPlan);
+
+                    Logger.Log("[StartProtection] Applied plan: " + _config.CurrentProtectPlan, LogLevel.Info);
+
+                    _fileMonitor = new FileMonitor();
+                    _fileMonitor.Start(_config);
+
+                    _processMonitor = new ProcessMonitor();
+                    _processMonitor.Start(_config);
+
+                    _networkDriveTimer = new Timer(NetworkDriveCheckCallback, null, 30000, 30000);
+
+                    Logger.StartTime = DateTime.Now;
+                    Logger.Log("Protection started by user request", LogLevel.Info);
+                    Logger.Log("[StartProtection] END", LogLevel.Info);
                 }
-
-                // Apply plan to isEnabled
-                DetectionRules.ApplyPlan(_config.CurrentProtectPlan);
-
-                Logger.Log("[StartProtection] Applied plan: " + _config.CurrentProtectPlan, LogLevel.Info);
-
-                _fileMonitor = new FileMonitor();
-                _fileMonitor.Start(_config);
-
-                _processMonitor = new ProcessMonitor();
-                _processMonitor.Start(_config);
-
-                _networkDriveTimer = new Timer(NetworkDriveCheckCallback, null, 30000, 30000);
-
-                Logger.StartTime = DateTime.Now;
-                Logger.Log("Protection started by user request", LogLevel.Info);
-                Logger.Log("[StartProtection] END", LogLevel.Info);
-            }
-            catch (Exception ex)
-            {
-                Logger.Log("[StartProtection] EX: " + ex.Message + "\n" + ex.StackTrace, LogLevel.Error);
+                catch (Exception ex)
+                {
+                    Logger.Log("[StartProtection] EX: " + ex.Message + "\n" + ex.StackTrace, LogLevel.Error);
+                }
             }
         }
 
@@ -231,22 +240,25 @@ namespace WinRansomProtect.Service
         /// </summary>
         public void StopProtection()
         {
-            try
+            lock (_protectionLock)
             {
-                _fileMonitor?.Stop();
-                _fileMonitor = null;
+                try
+                {
+                    _fileMonitor?.Stop();
+                    _fileMonitor = null;
 
-                _processMonitor?.Stop();
-                _processMonitor = null;
+                    _processMonitor?.Stop();
+                    _processMonitor = null;
 
-                _networkDriveTimer?.Dispose();
-                _networkDriveTimer = null;
+                    _networkDriveTimer?.Dispose();
+                    _networkDriveTimer = null;
 
-                Logger.Log("Protection stopped by user request", LogLevel.Info);
-            }
-            catch (Exception ex)
-            {
-                Logger.Log("StopProtection error: " + ex.Message, LogLevel.Error);
+                    Logger.Log("Protection stopped by user request", LogLevel.Info);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Log("StopProtection error: " + ex.Message, LogLevel.Error);
+                }
             }
         }
 

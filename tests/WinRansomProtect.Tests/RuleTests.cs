@@ -70,13 +70,17 @@ namespace WinRansomProtect.Tests
                 Assert.False(DetectionRules.DetectWMICLateralMovement("wmic process call create notepad.exe"));
                 Assert.False(DetectionRules.DetectWMICLateralMovement("wmic /node:pc1 process get commandline"));
                 Assert.True(DetectionRules.DetectWMICLateralMovement("wmic shadowcopy delete"));
+                Assert.True(DetectionRules.DetectWMICLateralMovement("wmic /node:pc1 process call create evil.exe /format:list"));
 
-                Assert.False(DetectionRules.DetectMaliciousScheduledTasks(@"schtasks /create /tn \Microsoft\Windows\Defrag /tr defrag.exe"));
+                Assert.True(DetectionRules.DetectMaliciousScheduledTasks(@"schtasks /create /tn \Microsoft\Windows\Updater /tr C:\Users\Public\evil.exe"));
                 Assert.False(DetectionRules.DetectMaliciousScheduledTasks("schtasks /create /tn Evil /tr evil.exe", "svchost"));
                 Assert.False(DetectionRules.DetectMaliciousScheduledTasks("schtasks /query"));
 
                 Assert.True(DetectionRules.DetectServiceDisabling("sc stop WinDefend"));
                 Assert.False(DetectionRules.DetectServiceDisabling("sc query WinDefend"));
+
+                Assert.True(DetectionRules.DetectDiskFormattingUnmounting("format d: /q /y"));
+                Assert.False(DetectionRules.DetectDiskFormattingUnmounting("exiftool -output-format json photo.jpg"));
 
                 Assert.True(DetectionRules.DetectPowerShellMaliciousParameter("powershell -enc SQBFAFgA -w hidden"));
                 Assert.False(DetectionRules.DetectPowerShellMaliciousParameter("powershell -enc SQBFAFgA"));
@@ -92,6 +96,8 @@ namespace WinRansomProtect.Tests
         {
             Assert.False(DetectionRules.DetectBlockRansomNotes(NewTextFile("readme.txt", "This folder holds the project files and their documentation.")));
             Assert.False(DetectionRules.DetectBlockRansomNotes(NewTextFile("readme.txt", "pay to decrypt")));
+            Assert.False(DetectionRules.DetectBlockRansomNotes(NewTextFile("restore_guide.pdf", "%PDF-1.4 How to restore a laptop from the vendor image.")));
+            Assert.False(DetectionRules.DetectIdentifyMaliciousStrings(NewTextFile("design.pdf", "%PDF-1.4 This paper covers encryption and decryption of backups.")));
             string note = NewTextFile("how_to_decrypt.txt", "To recover your important files, send payment to the address below.");
             Assert.True(DetectionRules.DetectBlockRansomNotes(note));
             Assert.True(ServiceFixture.WaitUntil(() => !File.Exists(note)));
@@ -106,6 +112,7 @@ namespace WinRansomProtect.Tests
 
             Assert.True(DetectionRules.HasRandomFileName("a3f9c2e1b7d4e8f0a1b2.exe"));
             Assert.False(DetectionRules.HasRandomFileName("setup-v1.2.3-installer.exe"));
+            Assert.False(DetectionRules.HasRandomFileName("scan_20240115_document_final.exe"));
 
             var badHeader = new byte[512];
             badHeader[0] = (byte)'M'; badHeader[1] = (byte)'Z'; badHeader[0x3C] = 0x10;
@@ -119,9 +126,39 @@ namespace WinRansomProtect.Tests
             string png = NewFile("photo.dat", random);
             Assert.False(DetectionRules.DetectHighEntropyEncryptedFile(png));
             random[0] = 0x12;
+            random[4] = (byte)'f'; random[5] = (byte)'t'; random[6] = (byte)'y'; random[7] = (byte)'p';
+            Assert.False(DetectionRules.DetectHighEntropyEncryptedFile(NewFile("song.m4a", random)));
+            random[4] = 0x12;
             string encrypted = NewFile("ledger.dat", random);
             Assert.True(DetectionRules.DetectHighEntropyEncryptedFile(encrypted));
             Assert.True(ServiceFixture.WaitUntil(() => !File.Exists(encrypted)));
+
+            var zip = new List<byte>();
+            foreach (var name in new[] { "desktop.ini", "method.txt" })
+                zip.AddRange(new byte[] { 0x50, 0x4B, 3, 4 }.Concat(new byte[26]).Concat(System.Text.Encoding.ASCII.GetBytes(name)).Concat(new byte[1000]));
+            Assert.False(DetectionRules.DetectBundledMaliciousPackages(NewFile("holiday.zip", zip.ToArray())));
+        }
+
+        [Fact]
+        public void LockedFileAndLockingWindowThatRanOut()
+        {
+            string path = NewTextFile("held.txt", "held");
+            using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Assert.Equal("locked_process", DetectionRules.GetFileProcessName(path));
+
+            DetectionRules.ApplyPlan("Enhanced Protection");
+            try
+            {
+                // A window that started 20 s ago without reaching the threshold of 25 starts again.
+                var behavior = (System.Collections.IDictionary)typeof(DetectionRules)
+                    .GetField("_fileLockBehavior", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+                behavior["unknown_dir_" + Path.GetDirectoryName(path).GetHashCode()] = (5, DateTime.Now.AddSeconds(-20));
+                Assert.Contains(true, Enumerable.Range(0, 25).Select(_ => DetectionRules.DetectProgramLockingManyFiles(path)).ToList());
+            }
+            finally
+            {
+                DetectionRules.ApplyPlan("Standard Protection");
+            }
         }
 
         [Fact]
