@@ -38,7 +38,7 @@ namespace WinRansomProtect.UI
 
                 // 全局异常处理
                 Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
-                // Handlers are attached before any form is created so that errors in the Form1
+                // Handlers are attached before any form is created so that errors in the MainForm
                 // constructor are also reported.
                 AppDomain.CurrentDomain.UnhandledException += (sender, e) =>
                 {
@@ -61,7 +61,7 @@ namespace WinRansomProtect.UI
                 bool isAutoStart = args != null &&
                     System.Linq.Enumerable.Any(args, a => a.Equals("--autostart", StringComparison.OrdinalIgnoreCase));
 
-                var mainForm = new Form1(isAutoStart);
+                var mainForm = new MainForm(isAutoStart);
 
                 // Under autostart the form is handed to the tray context instead of being run
                 // directly, so the app starts in the tray.

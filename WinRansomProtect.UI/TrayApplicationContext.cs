@@ -10,11 +10,11 @@ namespace WinRansomProtect.UI
     /// </summary>
     public class TrayApplicationContext : ApplicationContext
     {
-        private readonly Form1 _form;
+        private readonly MainForm _form;
         private readonly NotifyIcon _notifyIcon;
         private bool _exiting;
 
-        public TrayApplicationContext(Form1 form)
+        public TrayApplicationContext(MainForm form)
         {
             _form = form;
             // Creating the hidden window's handle lets a second launch find it by its title.

@@ -18,7 +18,7 @@ namespace WinRansomProtect.Tests
             _fx = fx;
         }
 
-        private class AppWindow : Form1
+        private class AppWindow : MainForm
         {
             public AppWindow(bool isAutoStart) : base(isAutoStart) { }
             public void Receive(int msg)
@@ -47,7 +47,7 @@ namespace WinRansomProtect.Tests
         public void WindowShowsStatusAndReachesTheService()
         {
             Assert.True(_fx.Client.StartProtection().Success);
-            using (var form = new Form1(false))
+            using (var form = new MainForm(false))
             {
                 form.Show();
                 Application.DoEvents();

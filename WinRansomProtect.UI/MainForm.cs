@@ -10,7 +10,7 @@ namespace WinRansomProtect.UI
     /// <summary>
     /// The main window: the service's status and logs, and every service command through IpcClient.
     /// </summary>
-    public class Form1 : Form
+    public class MainForm : Form
     {
         private static readonly string[] PlanNames = { "Standard Protection", "Enhanced Protection", "Custom Protection" };
 
@@ -30,7 +30,7 @@ namespace WinRansomProtect.UI
         private Label lblLicenseKey, lblLicenseInfoStatus;
         private TextBox txtLicenseKey;
 
-        public Form1(bool isAutoStart)
+        public MainForm(bool isAutoStart)
         {
             this.Text = "WinRansomProtect V2.1 - Offline Anti-Ransomware";
             this.Size = new Size(900, 640);
