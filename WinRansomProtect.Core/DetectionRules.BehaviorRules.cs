@@ -861,7 +861,7 @@ namespace WinRansomProtect.Core
                                 writeBytesPerSec = counter.NextValue();
                                 if (writeBytesPerSec == 0)
                                 {
-                                    System.Threading.Thread.Sleep(100);
+                                    Thread.Sleep(100);
                                     writeBytesPerSec = counter.NextValue();
                                 }
                                 counterSuccess = true;
@@ -870,7 +870,7 @@ namespace WinRansomProtect.Core
                         }
                         catch (InvalidOperationException)
                         {
-                            System.Threading.Thread.Sleep(200);
+                            Thread.Sleep(200);
                         }
                         catch (UnauthorizedAccessException)
                         {
@@ -1195,7 +1195,7 @@ namespace WinRansomProtect.Core
                         {
                             foreach (ManagementBaseObject obj in searcher.Get())
                             {
-                                pid = Convert.ToInt32(((ManagementObject)obj)["ProcessId"]);
+                                pid = Convert.ToInt32(obj["ProcessId"]);
                                 break;
                             }
                         }
@@ -1475,13 +1475,13 @@ namespace WinRansomProtect.Core
         {
             if (string.IsNullOrEmpty(cmdLine)) return "";
             
-            var exeMatch = Regex.Match(cmdLine, @"""([^""]+\.dll)""", RegexOptions.IgnoreCase);
-            if (exeMatch.Success)
-                return exeMatch.Groups[1].Value;
+            var quotedDllMatch = Regex.Match(cmdLine, @"""([^""]+\.dll)""", RegexOptions.IgnoreCase);
+            if (quotedDllMatch.Success)
+                return quotedDllMatch.Groups[1].Value;
 
-            var dllMatchAlt = Regex.Match(cmdLine, @"([A-Za-z]:\\[^\s]+\.dll)", RegexOptions.IgnoreCase);
-            if (dllMatchAlt.Success)
-                return dllMatchAlt.Groups[1].Value;
+            var dllMatch = Regex.Match(cmdLine, @"([A-Za-z]:\\[^\s]+\.dll)", RegexOptions.IgnoreCase);
+            if (dllMatch.Success)
+                return dllMatch.Groups[1].Value;
 
             return "";
         }
@@ -1708,7 +1708,7 @@ namespace WinRansomProtect.Core
                     return false;
                 }
 
-                bool isLaunchedByExplorer = false;
+                bool isLaunchedBySafeParent = false;
                 
                 if (pid > 0)
                 {
@@ -1729,12 +1729,12 @@ namespace WinRansomProtect.Core
                                     };
                                     if (safeParents.Contains(parentName))
                                     {
-                                        isLaunchedByExplorer = true;
+                                        isLaunchedBySafeParent = true;
                                     }
                                     
                                     if (WhitelistManager.IsProcessTrusted(parentName, Config))
                                     {
-                                        isLaunchedByExplorer = true;
+                                        isLaunchedBySafeParent = true;
                                     }
                                 }
                             }
@@ -1787,7 +1787,7 @@ namespace WinRansomProtect.Core
                     score += 35;
                 }
 
-                int threshold = isLaunchedByExplorer ? 70 : 60;
+                int threshold = isLaunchedBySafeParent ? 70 : 60;
 
                 if (score >= threshold)
                 {
@@ -1979,16 +1979,16 @@ namespace WinRansomProtect.Core
                         try
                         {
                             string procName = "";
-                            var proc1 = Regex.Match(cmdLine, @"^""?([A-Za-z]:\\[^\s""]+\.exe)""?", RegexOptions.IgnoreCase);
-                            if (proc1.Success)
+                            var exePathMatch = Regex.Match(cmdLine, @"^""?([A-Za-z]:\\[^\s""]+\.exe)""?", RegexOptions.IgnoreCase);
+                            if (exePathMatch.Success)
                             {
-                                procName = Path.GetFileNameWithoutExtension(proc1.Groups[1].Value);
+                                procName = Path.GetFileNameWithoutExtension(exePathMatch.Groups[1].Value);
                             }
                             else
                             {
-                                var proc2 = Regex.Match(cmdLine, @"\b([a-zA-Z0-9_]+\.exe)\b", RegexOptions.IgnoreCase);
-                                if (proc2.Success)
-                                    procName = Path.GetFileNameWithoutExtension(proc2.Groups[1].Value);
+                                var exeNameMatch = Regex.Match(cmdLine, @"\b([a-zA-Z0-9_]+\.exe)\b", RegexOptions.IgnoreCase);
+                                if (exeNameMatch.Success)
+                                    procName = Path.GetFileNameWithoutExtension(exeNameMatch.Groups[1].Value);
                             }
                             
                             if (!string.IsNullOrEmpty(procName))

@@ -773,20 +773,20 @@ namespace WinRansomProtect.Core
                 Registry.SetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\BackupRestore", "DisableDelete", 1, RegistryValueKind.DWord);
 
                 string[] diskTools = new[] { "diskpart.exe", "format.com", "fsutil.exe", "chkdsk.exe", "defrag.exe", "cleanmgr.exe", "diskmgmt.msc", "compmgmt.msc" };
-                string sysRoot = Environment.SystemDirectory;
-                string sysRoot32 = Environment.GetFolderPath(Environment.SpecialFolder.SystemX86);
+                string systemDir = Environment.SystemDirectory;
+                string systemX86Dir = Environment.GetFolderPath(Environment.SpecialFolder.SystemX86);
 
                 foreach (string tool in diskTools)
                 {
-                    string toolPath = Path.Combine(sysRoot, tool);
+                    string toolPath = Path.Combine(systemDir, tool);
                     if (File.Exists(toolPath))
                     {
                         RunCmd($"icacls \"{toolPath}\" /deny Everyone:(W) 2>nul", 60);
                         try { File.SetAttributes(toolPath, FileAttributes.ReadOnly | FileAttributes.System); } catch { }
                     }
-                    if (Directory.Exists(sysRoot32))
+                    if (Directory.Exists(systemX86Dir))
                     {
-                        toolPath = Path.Combine(sysRoot32, tool);
+                        toolPath = Path.Combine(systemX86Dir, tool);
                         if (File.Exists(toolPath))
                         {
                             RunCmd($"icacls \"{toolPath}\" /deny Everyone:(W) 2>nul", 60);
@@ -840,11 +840,11 @@ namespace WinRansomProtect.Core
                 Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\Explorer", "NoFormatTask", 1, RegistryValueKind.DWord);
                 appliedProtections.Add("DiskPartition");
 
-                string sysRoot = Environment.SystemDirectory;
+                string systemDir = Environment.SystemDirectory;
                 string[] diskTools = new[] { "diskpart.exe", "format.com", "fsutil.exe", "chkdsk.exe", "defrag.exe", "cleanmgr.exe" };
                 foreach (string tool in diskTools)
                 {
-                    string toolPath = Path.Combine(sysRoot, tool);
+                    string toolPath = Path.Combine(systemDir, tool);
                     if (File.Exists(toolPath))
                     {
                         try { File.SetAttributes(toolPath, FileAttributes.ReadOnly | FileAttributes.System); } catch { }
