@@ -81,14 +81,14 @@ public class FileMonitor {
                 // Skips any watched path inside the quarantine folder, so quarantined files never
                 // raise events. The compare is a lower-cased prefix match, so a sibling folder
                 // whose name begins with the quarantine folder's name is skipped as well.
-                string fullPathCheck = Path.GetFullPath(config.QuarantinePath).ToLower();
-                if (Path.GetFullPath(path).ToLower().StartsWith(fullPathCheck)) continue;
+                string quarantineFullPath = Path.GetFullPath(config.QuarantinePath).ToLower();
+                if (Path.GetFullPath(path).ToLower().StartsWith(quarantineFullPath)) continue;
                 // Determine whether to monitor subdirectories based on path type
                 bool includeSubdirs = true; // Temp and AppData folders are watched at the top level only
                 string pathLower = path.ToLower();
                 // Temp and AppData folders churn heavily; watching only their top level keeps the
                 // 64 KB buffer from overflowing and dropping events.
-                if (pathLower.Contains(@"\temp") || pathLower == System.IO.Path.GetTempPath().ToLower()) {
+                if (pathLower.Contains(@"\temp") || pathLower == Path.GetTempPath().ToLower()) {
                     // Only monitor the top-level directory of temp folders, not subdirectories
                     includeSubdirs = false;
                 } else if (pathLower.Contains(@"\appdata\roaming") || pathLower.Contains(@"\appdata\local")) {
@@ -218,8 +218,8 @@ public class FileMonitor {
             // In temp and AppData folders only executable and script files are checked
             if (fullPathLower.Contains(@"\temp\") || fullPathLower.Contains(@"\appdata\local\temp") ||
                 fullPathLower.Contains(@"\appdata\roaming") || fullPathLower.Contains(@"\appdata\local")) {
-                var appSafeExt = Path.GetExtension(e.FullPath).ToLower();
-                if (!new[] { ".exe", ".dll", ".ps1", ".vbs", ".js", ".jse", ".vbe", ".wsf", ".hta", ".cmd", ".bat", ".scr", ".com" }.Contains(appSafeExt)) {
+                var ext = Path.GetExtension(e.FullPath).ToLower();
+                if (!new[] { ".exe", ".dll", ".ps1", ".vbs", ".js", ".jse", ".vbe", ".wsf", ".hta", ".cmd", ".bat", ".scr", ".com" }.Contains(ext)) {
                     return; // Skip noisy non-executable files
                 }
             }
@@ -238,8 +238,7 @@ public class FileMonitor {
             }
             Exception capturedEx = null;
             try {
-                string capturedPath = fullPath;
-                if (!WhitelistManager.IsPathTrusted(capturedPath, _config)) {
+                if (!WhitelistManager.IsPathTrusted(fullPath, _config)) {
                     if (e.ChangeType == WatcherChangeTypes.Created) {
                         // Gives the writer a moment to finish creating the file before it is
                         // opened; renamed files already exist and skip the wait.
@@ -247,44 +246,44 @@ public class FileMonitor {
                     }
                     // Rechecked after the delay because the file may have been moved, deleted or
                     // whitelisted in the meantime.
-                    if (File.Exists(capturedPath) && !WhitelistManager.IsPathTrusted(capturedPath, _config)) {
+                    if (File.Exists(fullPath) && !WhitelistManager.IsPathTrusted(fullPath, _config)) {
                         FileInfo fi = null;
                         try {
-                            fi = new FileInfo(capturedPath);
+                            fi = new FileInfo(fullPath);
                         } catch { }
                         if (fi != null) {
                             long fileSize = fi.Length;
-                            string ext = Path.GetExtension(capturedPath).ToLower();
+                            string ext = Path.GetExtension(fullPath).ToLower();
 
                             // Order matters: the first rule that returns true ends the chain, so
                             // cheap behavioural checks run before content scans, and files over
                             // 100 MB never reach the content-reading rules below.
-                            if (DetectionRules.DetectProgramLockingManyFiles(capturedPath)) { /* blocked */ }
-                            else if (e.ChangeType == WatcherChangeTypes.Renamed) { HandleRenameEventSync(capturedPath); }
-                            else if (DetectionRules.DetectHighFrequencyDiskWritesByFile(capturedPath, "unknown_process")) { /* blocked */ }
+                            if (DetectionRules.DetectProgramLockingManyFiles(fullPath)) { /* blocked */ }
+                            else if (e.ChangeType == WatcherChangeTypes.Renamed) { HandleRenameEventSync(fullPath); }
+                            else if (DetectionRules.DetectHighFrequencyDiskWritesByFile(fullPath, "unknown_process")) { /* blocked */ }
                             else if (new[] { ".zip", ".rar", ".7z", ".tar", ".gz", ".tgz" }.Contains(ext)
-                                        && DetectionRules.DetectBundledMaliciousPackages(capturedPath)) { /* blocked */ }
-                            else if (DetectionRules.DetectBatchHiddenFileGeneration(capturedPath)) { /* blocked */ }
-                            else if (DetectionRules.DetectProtectedDirectories(capturedPath)) { /* blocked */ }
-                            else if (DetectionRules.DetectSharedDirectoryEncryption(capturedPath)) { /* blocked */ }
+                                        && DetectionRules.DetectBundledMaliciousPackages(fullPath)) { /* blocked */ }
+                            else if (DetectionRules.DetectBatchHiddenFileGeneration(fullPath)) { /* blocked */ }
+                            else if (DetectionRules.DetectProtectedDirectories(fullPath)) { /* blocked */ }
+                            else if (DetectionRules.DetectSharedDirectoryEncryption(fullPath)) { /* blocked */ }
                             else if (fileSize > 100 * 1024 * 1024) { /* files over 100 MB are not scanned further */ }
-                            else if (DetectionRules.DetectIdentifyDisguisedMalware(capturedPath)) { /* blocked */ }
+                            else if (DetectionRules.DetectIdentifyDisguisedMalware(fullPath)) { /* blocked */ }
                             else if (new[] { ".ps1", ".vbs", ".js", ".jse", ".vbe", ".wsf", ".wsh", ".hta", ".cmd", ".bat" }.Contains(ext)
-                                        && DetectionRules.DetectBlockHighRiskScripts(capturedPath)) { /* blocked */ }
+                                        && DetectionRules.DetectBlockHighRiskScripts(fullPath)) { /* blocked */ }
                             else if (fileSize < 1024) {
                                 // Small files are only checked for ransom notes and malicious
                                 // strings; the extension, executable and entropy rules run only
                                 // for files of 1 KB or more.
-                                if (!DetectionRules.DetectBlockRansomNotes(capturedPath))
-                                    DetectionRules.DetectIdentifyMaliciousStrings(capturedPath);
+                                if (!DetectionRules.DetectBlockRansomNotes(fullPath))
+                                    DetectionRules.DetectIdentifyMaliciousStrings(fullPath);
                             }
-                            else if (DetectionRules.DetectBlockCommonRansomwareExtensions(capturedPath)) { /* blocked */ }
-                            else if (ext == ".exe" && DetectionRules.DetectMaliciousExecutable(capturedPath)) { /* blocked */ }
-                            else if (DetectionRules.DetectIdentifyMaliciousStrings(capturedPath)
-                                     || DetectionRules.DetectBlockRansomNotes(capturedPath)
-                                     || DetectionRules.DetectBatchRenameDeleteDocuments(capturedPath)
-                                     || DetectionRules.DetectCloudDirectoryBatchModification(capturedPath)
-                                     || DetectionRules.DetectHighEntropyEncryptedFile(capturedPath)) {
+                            else if (DetectionRules.DetectBlockCommonRansomwareExtensions(fullPath)) { /* blocked */ }
+                            else if (ext == ".exe" && DetectionRules.DetectMaliciousExecutable(fullPath)) { /* blocked */ }
+                            else if (DetectionRules.DetectIdentifyMaliciousStrings(fullPath)
+                                     || DetectionRules.DetectBlockRansomNotes(fullPath)
+                                     || DetectionRules.DetectBatchRenameDeleteDocuments(fullPath)
+                                     || DetectionRules.DetectCloudDirectoryBatchModification(fullPath)
+                                     || DetectionRules.DetectHighEntropyEncryptedFile(fullPath)) {
                                 /* blocked */
                             }
                         }
@@ -362,7 +361,7 @@ public class FileMonitor {
                         continue;
                     }
                     
-                    var pathRoot = System.IO.Path.GetPathRoot(watcher.Path);
+                    var pathRoot = Path.GetPathRoot(watcher.Path);
                     if (!string.IsNullOrEmpty(pathRoot))
                     {
                         var driveInfo = new DriveInfo(pathRoot);
