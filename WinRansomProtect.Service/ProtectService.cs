@@ -38,11 +38,11 @@ namespace WinRansomProtect.Service
             {
                 Paths.EnsureDirectory();
 
-                // 1) Start IPC server first so GUI can connect immediately
+                // Start IPC server first so GUI can connect immediately
                 _ipcServer = new IpcServer(this);
                 _ipcServer.Start();
 
-                // 2) All heavy init in background task
+                // All heavy init in background task
                 Task.Run(() => InitializeServices());
 
                 Logger.Log("Service started (IPC ready)", LogLevel.Info);
@@ -74,10 +74,10 @@ namespace WinRansomProtect.Service
                     _config.CurrentProtectPlan = "Standard Protection";
                 }
 
-                // Apply plan to isEnabled
+                // Apply the plan to the protect items
                 DetectionRules.ApplyPlan(_config.CurrentProtectPlan);
 
-                // Save plan state so isEnabled is the single source of truth
+                // Save the plan: it alone sets which protect items are on
                 try { ConfigManager.Save(_config); } catch { }
 
                 RegistryProtector.Config = _config;
@@ -91,12 +91,12 @@ namespace WinRansomProtect.Service
 
                 Logger.Log("Service starting...", LogLevel.Info);
 
-                // P0: ransom behavior blocking
+                // Ransom behavior blocking
                 try { DetectionRules.BlockRansomSystemDamage(); } catch { }
                 try { DetectionRules.ProtectVolumeShadowCopy(); } catch { }
                 try { DetectionRules.ProtectHostsFileTampering(); } catch { }
 
-                // P1: security-critical
+                // Security-critical
                 try { DetectionRules.ProtectSystemConfigTampering(); } catch { }
                 try { DetectionRules.ProtectGroupPolicyTampering(); } catch { }
                 try { DetectionRules.BlockSystemRestorePointDeletion(); } catch { }
@@ -115,7 +115,8 @@ namespace WinRansomProtect.Service
                         _processMonitor.Start(_config);
 
                         // Checks for new network drives every 30 seconds, first after 30 seconds.
-                        _networkDriveTimer = new Timer(NetworkDriveCheckCallback, null, 30000, 30000);
+                        var interval = TimeSpan.FromSeconds(_fileMonitor.NetworkDriveCheckIntervalSeconds);
+                        _networkDriveTimer = new Timer(NetworkDriveCheckCallback, null, interval, interval);
                     }
                     else if (_fileMonitor == null)
                     {
@@ -211,7 +212,7 @@ namespace WinRansomProtect.Service
                         _config.CurrentProtectPlan = "Standard Protection";
                     }
 
-                    // Apply plan to isEnabled
+                    // Apply the plan to the protect items
                     DetectionRules.ApplyPlan(_config.CurrentProtectPlan);
 
                     Logger.Log("[StartProtection] Applied plan: " + _config.CurrentProtectPlan, LogLevel.Info);
@@ -222,7 +223,8 @@ namespace WinRansomProtect.Service
                     _processMonitor = new ProcessMonitor();
                     _processMonitor.Start(_config);
 
-                    _networkDriveTimer = new Timer(NetworkDriveCheckCallback, null, 30000, 30000);
+                    var interval = TimeSpan.FromSeconds(_fileMonitor.NetworkDriveCheckIntervalSeconds);
+                    _networkDriveTimer = new Timer(NetworkDriveCheckCallback, null, interval, interval);
 
                     Logger.StartTime = DateTime.Now;
                     Logger.Log("Protection started by user request", LogLevel.Info);
