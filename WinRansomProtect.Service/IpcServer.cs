@@ -374,7 +374,6 @@ namespace WinRansomProtect.Service
                 // The plan is applied to the rules first; only its name is then persisted, because
                 // the enabled flags come from the plan.
                 DetectionRules.ApplyPlan(req.PlanName);
-                // 只有保存CurrentProtectPlan名，isEnabled状态即为配置来源
                 if (this._service.Config != null)
                 {
                     this._service.Config.CurrentProtectPlan = req.PlanName;

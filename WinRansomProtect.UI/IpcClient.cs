@@ -55,7 +55,7 @@ namespace WinRansomProtect.UI
                         stream.Write(data, 0, data.Length);
                         stream.Flush();
 
-                        // 读取响应行
+                        // Read the response line
                         var lines = new System.Collections.Generic.List<byte>();
                         int b;
                         // Reads until newline or end of stream; bytes are collected first and
@@ -82,7 +82,7 @@ namespace WinRansomProtect.UI
             }
             catch (System.Net.Sockets.SocketException ex)
             {
-                // 服务未启动或连接失败
+                // Service not started or connection refused
                 return IpcResponse.Fail("Service not running: " + ex.Message);
             }
             catch (TimeoutException)

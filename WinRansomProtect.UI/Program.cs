@@ -6,11 +6,11 @@ using System.Windows.Forms;
 namespace WinRansomProtect.UI
 {
     /// <summary>
-    /// UI 程序入口点，负责初始化应用程序、处理未捕获异常并协调托盘模式下的启动流程。
+    /// Entry point of the app: sets it up, reports unhandled exceptions and starts it in the tray under --autostart.
     /// </summary>
     internal static class Program
     {
-        /// <summary>WM_SHOW_ME 消息 ID，用于唤醒已运行的主实例窗口。</summary>
+        /// <summary>WM_SHOW_ME message id, sent to wake the window of the instance already running.</summary>
         public const int WM_SHOW_ME = 0x0464; // WM_USER + 100
 
         [DllImport("user32.dll")]
@@ -31,12 +31,12 @@ namespace WinRansomProtect.UI
                 // mutex, so the running instance keeps it.
                 if (!createdNew)
                 {
-                    // 已有实例运行：向已有实例发送唤醒消息，然后退出当前进程
+                    // An instance is already running: wake it, then exit this process
                     ActivateExistingWindow();
                     return;
                 }
 
-                // 全局异常处理
+                // Global exception handling
                 Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
                 // Handlers are attached before any form is created so that errors in the MainForm
                 // constructor are also reported.
@@ -88,13 +88,13 @@ namespace WinRansomProtect.UI
         {
             try
             {
-                // 通过窗口标题查找已有主实例窗口并发送唤醒消息
+                // Find the running instance's window by its title and send it the wake-up message
                 string windowTitle = "WinRansomProtect V2.1 - Offline Anti-Ransomware";
                 IntPtr hWnd = FindWindow(null, windowTitle);
 
                 if (hWnd == IntPtr.Zero)
                 {
-                    // 兜底：枚举进程主窗口（排除当前进程）
+                    // Fallback: the main windows of the app's other processes
                     int currentPid = System.Diagnostics.Process.GetCurrentProcess().Id;
                     // The fallback skips the current process and any instance without a main
                     // window handle, such as one showing only a tray icon.
@@ -110,7 +110,7 @@ namespace WinRansomProtect.UI
 
                 if (hWnd == IntPtr.Zero)
                 {
-                    // 未找到窗口：当前实例直接退出
+                    // No window found: this instance just exits
                     return;
                 }
 
@@ -120,7 +120,7 @@ namespace WinRansomProtect.UI
             }
             catch
             {
-                // 发送失败：当前实例直接退出即可
+                // Sending failed: this instance just exits
             }
         }
     }
