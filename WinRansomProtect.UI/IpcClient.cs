@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using System;
+using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Text;
 using WinRansomProtect.Core;
@@ -36,11 +37,11 @@ namespace WinRansomProtect.UI
 
                 using (var client = new TcpClient())
                 {
-                    var ar = client.ConnectAsync(System.Net.IPAddress.Loopback, ep.Port);
+                    var connectTask = client.ConnectAsync(System.Net.IPAddress.Loopback, ep.Port);
                     // Only the connect is bounded by timeoutMs; the write and the byte-by-byte
                     // read below have no timeout set here, so a service that accepts but never
                     // answers can block this call.
-                    if (!ar.Wait(timeoutMs))
+                    if (!connectTask.Wait(timeoutMs))
                     {
                         return IpcResponse.Fail("Connect timeout");
                     }
@@ -56,17 +57,17 @@ namespace WinRansomProtect.UI
                         stream.Flush();
 
                         // Read the response line
-                        var lines = new System.Collections.Generic.List<byte>();
+                        var buffer = new List<byte>();
                         int b;
                         // Reads until newline or end of stream; bytes are collected first and
                         // decoded once so multi-byte UTF-8 characters are not split.
                         while ((b = stream.ReadByte()) != -1)
                         {
                             if (b == '\n') break;
-                            lines.Add((byte)b);
+                            buffer.Add((byte)b);
                         }
 
-                        string respJson = Encoding.UTF8.GetString(lines.ToArray());
+                        string respJson = Encoding.UTF8.GetString(buffer.ToArray());
                         // A connection closed before any byte arrives yields an empty string and
                         // is reported as a failure rather than deserialized.
                         if (string.IsNullOrEmpty(respJson))
@@ -80,7 +81,7 @@ namespace WinRansomProtect.UI
                     }
                 }
             }
-            catch (System.Net.Sockets.SocketException ex)
+            catch (SocketException ex)
             {
                 // Service not started or connection refused
                 return IpcResponse.Fail("Service not running: " + ex.Message);
@@ -123,19 +124,19 @@ namespace WinRansomProtect.UI
         /// count is sent as a bare JSON number, e.g. 300 becomes the payload "300". Failures return
         /// an empty list, which callers cannot tell apart from no logs.
         /// </summary>
-        public System.Collections.Generic.List<LogEntry> GetLogs(int count = 300)
+        public List<LogEntry> GetLogs(int count = 300)
         {
             var r = SendRequest(new IpcRequest { Command = "GetLogs", Payload = JsonConvert.SerializeObject(count) }, 3000);
             if (r.Success && !string.IsNullOrEmpty(r.Payload))
             {
                 try
                 {
-                    return JsonConvert.DeserializeObject<System.Collections.Generic.List<LogEntry>>(r.Payload)
-                        ?? new System.Collections.Generic.List<LogEntry>();
+                    return JsonConvert.DeserializeObject<List<LogEntry>>(r.Payload)
+                        ?? new List<LogEntry>();
                 }
                 catch { }
             }
-            return new System.Collections.Generic.List<LogEntry>();
+            return new List<LogEntry>();
         }
 
         public (bool Success, string Message) StartProtection()
@@ -220,19 +221,19 @@ namespace WinRansomProtect.UI
             return r.Success;
         }
 
-        public System.Collections.Generic.List<ProtectItemState> GetProtectItems()
+        public List<ProtectItemState> GetProtectItems()
         {
             var r = SendRequest(new IpcRequest { Command = "GetProtectItems" }, 3000);
             if (r.Success && !string.IsNullOrEmpty(r.Payload))
             {
                 try
                 {
-                    return JsonConvert.DeserializeObject<System.Collections.Generic.List<ProtectItemState>>(r.Payload)
-                        ?? new System.Collections.Generic.List<ProtectItemState>();
+                    return JsonConvert.DeserializeObject<List<ProtectItemState>>(r.Payload)
+                        ?? new List<ProtectItemState>();
                 }
                 catch { }
             }
-            return new System.Collections.Generic.List<ProtectItemState>();
+            return new List<ProtectItemState>();
         }
 
         public bool SetProtectItem(string groupKey, string itemKey, bool enabled)
@@ -273,19 +274,19 @@ namespace WinRansomProtect.UI
         /// <summary>
         /// Failures return an empty list rather than null.
         /// </summary>
-        public System.Collections.Generic.List<WhitelistEntry> GetWhitelist()
+        public List<WhitelistEntry> GetWhitelist()
         {
             var r = SendRequest(new IpcRequest { Command = "GetWhitelist" }, 3000);
             if (r.Success && !string.IsNullOrEmpty(r.Payload))
             {
                 try
                 {
-                    return JsonConvert.DeserializeObject<System.Collections.Generic.List<WhitelistEntry>>(r.Payload)
-                        ?? new System.Collections.Generic.List<WhitelistEntry>();
+                    return JsonConvert.DeserializeObject<List<WhitelistEntry>>(r.Payload)
+                        ?? new List<WhitelistEntry>();
                 }
                 catch { }
             }
-            return new System.Collections.Generic.List<WhitelistEntry>();
+            return new List<WhitelistEntry>();
         }
 
         public bool AddWhitelist(string type, string value)

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -59,7 +60,7 @@ namespace WinRansomProtect.UI
                 // The autostart flag is matched case-insensitively anywhere in the argument list,
                 // e.g. "--AutoStart" counts.
                 bool isAutoStart = args != null &&
-                    System.Linq.Enumerable.Any(args, a => a.Equals("--autostart", StringComparison.OrdinalIgnoreCase));
+                    args.Any(a => a.Equals("--autostart", StringComparison.OrdinalIgnoreCase));
 
                 var mainForm = new MainForm(isAutoStart);
 
