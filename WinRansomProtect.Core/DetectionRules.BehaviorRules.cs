@@ -141,14 +141,6 @@ namespace WinRansomProtect.Core
                 
                 return false;
             }
-            catch (CryptographicException)
-            {
-                return false;
-            }
-            catch (UnauthorizedAccessException)
-            {
-                return false;
-            }
             catch
             {
                 return false;
