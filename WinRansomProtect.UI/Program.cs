@@ -7,7 +7,8 @@ using System.Windows.Forms;
 namespace WinRansomProtect.UI
 {
     /// <summary>
-    /// Entry point of the app: sets it up, reports unhandled exceptions and starts it in the tray under --autostart.
+    /// Entry point of the app: sets it up, reports unhandled exceptions and starts it in the tray
+    /// under --autostart.
     /// </summary>
     internal static class Program
     {
