@@ -108,15 +108,7 @@ namespace WinRansomProtect.Service
                     // Protection that StartProtection over IPC started meanwhile is left as it is.
                     if (_fileMonitor == null && _config.AutoStartProtect)
                     {
-                        _fileMonitor = new FileMonitor();
-                        _fileMonitor.Start(_config);
-
-                        _processMonitor = new ProcessMonitor();
-                        _processMonitor.Start(_config);
-
-                        // Checks for new network drives every 30 seconds, first after 30 seconds.
-                        var interval = TimeSpan.FromSeconds(_fileMonitor.NetworkDriveCheckIntervalSeconds);
-                        _networkDriveTimer = new Timer(NetworkDriveCheckCallback, null, interval, interval);
+                        StartMonitors();
                     }
                     else if (_fileMonitor == null)
                     {
@@ -160,6 +152,23 @@ namespace WinRansomProtect.Service
                 }
                 catch { }
             }
+        }
+
+        /// <summary>
+        /// Creates and starts the file and process monitors and the network drive timer; callers hold
+        /// _protectionLock.
+        /// </summary>
+        private void StartMonitors()
+        {
+            _fileMonitor = new FileMonitor();
+            _fileMonitor.Start(_config);
+
+            _processMonitor = new ProcessMonitor();
+            _processMonitor.Start(_config);
+
+            // Checks for new network drives every 30 seconds, first after 30 seconds.
+            var interval = TimeSpan.FromSeconds(_fileMonitor.NetworkDriveCheckIntervalSeconds);
+            _networkDriveTimer = new Timer(NetworkDriveCheckCallback, null, interval, interval);
         }
 
         private void NetworkDriveCheckCallback(object state)
@@ -217,14 +226,7 @@ namespace WinRansomProtect.Service
 
                     Logger.Log("[StartProtection] Applied plan: " + _config.CurrentProtectPlan, LogLevel.Info);
 
-                    _fileMonitor = new FileMonitor();
-                    _fileMonitor.Start(_config);
-
-                    _processMonitor = new ProcessMonitor();
-                    _processMonitor.Start(_config);
-
-                    var interval = TimeSpan.FromSeconds(_fileMonitor.NetworkDriveCheckIntervalSeconds);
-                    _networkDriveTimer = new Timer(NetworkDriveCheckCallback, null, interval, interval);
+                    StartMonitors();
 
                     Logger.StartTime = DateTime.Now;
                     Logger.Log("Protection started by user request", LogLevel.Info);
