@@ -45,7 +45,7 @@ namespace WinRansomProtect.Core
                 };
 
                 // Whole words only: "stop" is no keyword in "stopwatch", nor "hive" in "archiver"
-                if (Regex.IsMatch(fileName, "(?<![a-z])(" + string.Join("|", highRiskKeywords) + ")(?![a-z])"))
+                if (WholeWords(highRiskKeywords).IsMatch(fileName))
                 {
                     Quarantine.QuarantineFileAsync(path, Config?.QuarantinePath ?? "");
                     Logger.Log($"Blocked high-confidence malicious EXE | File: {Path.GetFileName(path)}", LogLevel.Critical);
@@ -273,6 +273,14 @@ namespace WinRansomProtect.Core
             {
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Matches any of the lower-case words where no letter stands right before or after it.
+        /// </summary>
+        private static Regex WholeWords(IEnumerable<string> words)
+        {
+            return new Regex("(?<![a-z])(" + string.Join("|", words) + ")(?![a-z])");
         }
 
         public static bool DetectSharedDirectoryEncryption(string path)

@@ -331,7 +331,7 @@ namespace WinRansomProtect.Core
                         "bitcoin", "btc", "monero", "xmr", "ethereum", "eth", "wallet", "cryptocurrency"
                     };
                     // Whole words only: "eth" is no indicator in "method", nor "stop" in "desktop"
-                    var indicatorWord = new Regex("(?<![a-z])(" + string.Join("|", malwareIndicators) + ")(?![a-z])");
+                    var indicatorWord = WholeWords(malwareIndicators);
                     bool hasMalwareIndicators = indicatorWord.IsMatch(fileName) || indicatorWord.IsMatch(text);
                     
                     // Check whether the archive is located in the Desktop or Downloads directory
